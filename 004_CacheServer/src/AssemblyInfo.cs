@@ -1,0 +1,10 @@
+[assembly: System.Reflection.AssemblyVersionAttribute("12.1.5337.5000")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("12.1.0.5337")]
+[assembly: System.Reflection.AssemblyFileVersionAttribute("12.1.0.5337")]
+
+[assembly: System.Reflection.AssemblyTitleAttribute("SharedInsightCacheServer")]
+[assembly: System.Reflection.AssemblyDescriptionAttribute("12.1 Cache Server in C#")]
+[assembly: System.Reflection.AssemblyCompanyAttribute("Minetia, Inc.")]
+[assembly: System.Reflection.AssemblyProductAttribute("vSIC")]
+[assembly: System.Reflection.AssemblyCopyrightAttribute("Copyright © Minetia, Inc")]
+[assembly: System.Reflection.AssemblyMetadataAttribute("BuildLocation", "buildhost.example")]
