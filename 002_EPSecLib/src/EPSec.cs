@@ -44,7 +44,7 @@ namespace EPSecLib
         {
             public UInt32 length;
             public byte[] buffer;
-            public static explicit operator EPSecString(string data)
+            public static implicit operator EPSecString(string data)
             {
                 EPSecString esStr = new EPSecString();
                 esStr.length = (UInt32)data.Length;

@@ -145,7 +145,7 @@ namespace CacheServer
                     // attempt. A failure here is logged, but the purge still runs.
                     uint oldsize = 0;
                     status = EPSec.GuestCacheSetMaxSize(0, ref oldsize);
-                    if (EPSecLib.EPSecStatus.OK == status)
+                    if (EPSecLib.EPSecStatus.EPSEC_SUCCESS == status)
                     {
                         Log.InfoFormat("Set cache size to zero. The previous cache size was {0}.", oldsize);
                     }
@@ -156,7 +156,7 @@ namespace CacheServer
                 }
 
                 status = EPSec.GuestCachePurge();
-                if (EPSecLib.EPSecStatus.OK == status)
+                if (EPSecLib.EPSecStatus.EPSEC_SUCCESS == status)
                 {
                     Log.Info("Purged the EPSec guest cache.");
                     guest.PurgeTheEPSecCache = false;
@@ -192,12 +192,12 @@ namespace CacheServer
             // Event types other than ON and OFF leave guest null and log nothing.
             switch (eventType)
             {
-                case EPSecLib.EPSecVMEventType.ON:
+                case EPSecLib.EPSecVMEventType.EPSEC_VM_EVENT_POWER_ON:
                     guest = this.library.Add(vmHandle);
                     state = "on";
                     break;
 
-                case EPSecLib.EPSecVMEventType.OFF:
+                case EPSecLib.EPSecVMEventType.EPSEC_VM_EVENT_POWER_OFF:
                     // For OFF, data is the pointer that was stored at power-on.
                     guest = this.library.Remove(vmHandle, data);
                     state = "off";
@@ -262,7 +262,7 @@ namespace CacheServer
             if (false == Processing)
             {
                 // nothing else to do
-                return EPSecLib.EPSecFileAction.ALLOW;
+                return EPSecLib.EPSecFileAction.EPSEC_ALLOW;
             }
 
             if (Log.IsDebugEnabled)
@@ -279,7 +279,7 @@ namespace CacheServer
             if (fileHandle.IsODSEvent)
             {
                 InsightEPSecHandler.Log.ErrorFormat("On Demand Scan event received. This should not happen. File: {0}", fileHandle.Name);
-                return EPSecLib.EPSecFileAction.ALLOW;
+                return EPSecLib.EPSecFileAction.EPSEC_ALLOW;
             }
 
             object context = EPSec.FileEventGetContext(fileHandle, this.guestContextParser);
@@ -289,7 +289,7 @@ namespace CacheServer
                 guest.WarnNoEPSecExtension = true;
                 if (guest.TimerEventsCount == -2)
                     guest.TimerEventsCount = NumberOfTimerEventsToWaitForEPSecExtensionWarning; // so we get a warning soon.
-                return EPSecLib.EPSecFileAction.ALLOW;
+                return EPSecLib.EPSecFileAction.EPSEC_ALLOW;
             }
             else
             {
@@ -307,7 +307,7 @@ namespace CacheServer
                 // The response is written back with its runtime type. A failure is logged, and the
                 // file is still allowed.
                 status = EPSec.FileEventSetContext(fileHandle, response, response.GetType());
-                if (status != EPSecLib.EPSecStatus.OK)
+                if (status != EPSecLib.EPSecStatus.EPSEC_SUCCESS)
                 {
                     InsightEPSecHandler.Log.ErrorFormat("Unable to set context on file {0} - {1}", fileHandle.Name, status);
                 }
@@ -315,7 +315,7 @@ namespace CacheServer
 
             // Every path in this handler answers ALLOW. The cache outcome reaches the guest only
             // through the context response.
-            return EPSecLib.EPSecFileAction.ALLOW;
+            return EPSecLib.EPSecFileAction.EPSEC_ALLOW;
         }
     }
 }

@@ -79,8 +79,8 @@ namespace CacheServer
             initOptions.Keys.CopyTo(initKeys, 0);
             initOptions.Values.CopyTo(initValues, 0);
             uint high = 0;
-            EPSecStatus status = epsec.Init(1u, initKeys, initValues, out high);
-            if(status != EPSecStatus.Ok) {
+            EPSecStatus status = epsec.Init(1u, initKeys, initValues, ref high);
+            if(status != EPSecStatus.EPSEC_SUCCESS) {
                 Log.ErrorFormat("Failed to initialize EPSec, Status: {0} / High version: {1}.", status, high);
                 return false;
             }
@@ -90,7 +90,7 @@ namespace CacheServer
             this.handler = new InsightEPSecHandler(this.CacheServer, epsec, guestLibrary);
 
             status = epsec.RegisterHandlers(handler);
-            if(status != EPSecStatus.Ok) {
+            if(status != EPSecStatus.EPSEC_SUCCESS) {
                 Log.InfoFormat("Failed to register EPSec handlers: {0}", status);
                 return false;
             }
