@@ -1,0 +1,2 @@
+// The counters are process-wide: tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
