@@ -14,14 +14,37 @@ namespace EPSecLib
     /// Wraps a native guest file handle. The full name is cached, but the on-demand scan flag is
     /// read again on every access.
     /// </summary>
-    public class EPSecFileHandle : Native64BitHandle<EPSecFileHandle>, IEPSecFileHandle
+    public class EPSecFileHandle : Native64BitHandle<EPSecFileHandle>, IEPSecFileHandle, IDisposable
     {
         private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
+        /// <summary>
+        /// The guest context of a file event that no host stands behind.
+        /// </summary>
+        public EPSecFileEventContext ContextIn { get; set; }
+
+        /// <summary>
+        /// The response set on a file event that no host stands behind.
+        /// </summary>
+        public object ContextOut { get; set; }
+
+        public void Dispose()
+        {
+            if (ContextIn.ptr != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(ContextIn.ptr);
+                ContextIn = new EPSecFileEventContext();
+            }
+        }
 
         private string name;
         public string Name {
             get
             {
+                if (!IsNative)
+                {
+                    return this.name;
+                }
                 // The name is cached only when both native reads succeed. On failure it returns
                 // null and retries on the next read.
                 if (this.name == null)
@@ -55,6 +78,10 @@ namespace EPSecLib
             get
             {
                 bool isOds = false;
+                if (!IsNative)
+                {
+                    return isOds;
+                }
 
                 EPSecStatus status = EPSec.FileIsODSEvent(this, ref isOds);
                 if (EPSecStatus.EPSEC_SUCCESS != status)

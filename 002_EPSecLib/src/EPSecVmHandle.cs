@@ -23,12 +23,33 @@ namespace EPSecLib
         // cache VM ID
         private EPSecVMId vmId;
 
+        private nint data;
+
+        public EPSecVmHandle()
+        {
+        }
+
+        /// <summary>
+        /// A guest that no host stands behind: its id comes from the client id (a GUID) and its data
+        /// is kept on this object.
+        /// </summary>
+        public EPSecVmHandle(string clientId)
+        {
+            vmId = new EPSecVMId { uuid = new Guid(clientId), confPath = string.Empty };
+        }
+
         public nint Data
         {
+            get { return data; }
             set
             {
-                // There is only a setter. Failure is logged and thrown, so a caller never goes on
-                // as if the data were attached.
+                data = value;
+                if (!IsNative)
+                {
+                    return;
+                }
+                // Failure is logged and thrown, so a caller never goes on as if the data were
+                // attached.
                 EPSecStatus status = EPSec.SetVMData(this, value);
                 if (EPSecStatus.EPSEC_SUCCESS != status)
                 {

@@ -1,5 +1,5 @@
 using CacheServer;
-using CacheServer.GuestProtocol;
+using static CacheServer.GuestProtocol;
 using EPSecLib;
 using EPSecWebService;
 using log4net;
@@ -59,7 +59,7 @@ namespace VSICWebService
                 // bounded by the handler's speed, not only by the sleep.
                 for(int i = 0; i < 5; i++)
                 {
-                    Thread t = new Thread(new ParameterizedThreadStart(FillCache));
+                    Thread t = new Thread(new ParameterizedThreadStart(FillCache)) { IsBackground = true };
                     workers.Add(t);
                     // The request is passed through so each worker can read the guest's client id.
                     t.Start(request);
@@ -81,8 +81,9 @@ namespace VSICWebService
             if (VSICWebService.AreURIsEqual(base.RequestContext.AbsoluteUri, UriConstants.StopPruningTestUrl))
             {
                 // Workers notice the flag on their next loop pass, so they stop after finishing at
-                // most one lookup each, not immediately.
+                // most one lookup each; the answer comes once they have.
                 stopPopulating = true;
+                StopThreads();
                 return new HttpResult(true, "application/xml");
             }
 
@@ -100,7 +101,6 @@ namespace VSICWebService
             if (request == null)
             {
                 Log.Error("The request data transfer object is null.");
-                StopThreads();
                 return;
             }
 
@@ -108,7 +108,6 @@ namespace VSICWebService
             {
                 if(stopPopulating)
                 {
-                    StopThreads();
                     return;
                 }
                 Thread.Sleep(2);
@@ -132,7 +131,7 @@ namespace VSICWebService
                 // The revision must be exactly 11 digits, read as yyyy mm dd plus a 3-digit
                 // increment; here it is 2011, 09, 16 and increment 123, which fits the byte parse
                 // in BuildRequestContext.
-                HandleHashRequest(request.ClientId, "20110916123", hash.ToString(), ContextMessageType.ScanNotificationRequest);
+                HandleHashRequest(request.ClientId, "20110916123", hash.ToString(), ContextMessageType.SUBMIT);
             }
         }
 
@@ -141,8 +140,8 @@ namespace VSICWebService
         /// </summary>
         private void StopThreads()
         {
-            // Join waits on each still-running worker, so this returns only after the others have
-            // left their loops.
+            // Join waits on each still-running worker, so this returns only after all have left
+            // their loops.
             foreach (Thread t in workers)
             {
                 if (t.IsAlive)
@@ -166,7 +165,7 @@ namespace VSICWebService
             // Only a ReputationRequest is sent as a malicious-hash query; every other type,
             // including the scan notification used by the workers, goes through the
             // rename-or-close event.
-            EPSecFileEventType vsEventType = (type == ContextMessageType.ReputationRequest) ? EPSecFileEventType.SEND_IS_MALICIOUS_HASH : EPSecFileEventType.FILE_RENAME_OR_CLOSE;
+            EPSecFileEventType vsEventType = (type == ContextMessageType.REQUEST) ? EPSecFileEventType.EPSEC_FILE_EVENT_OPEN : EPSecFileEventType.EPSEC_FILE_EVENT_CLOSE;
 
             // make sure the guest VM handle is available
             EPSecVmHandle hostHandle;
@@ -191,9 +190,9 @@ namespace VSICWebService
 
                         // The same flag is reused as the result; which FileResult counts as
                         // malicious depends on the request type.
-                        locked = type == ContextMessageType.ReputationRequest
-                            ? response.Result == FileResult.MalwareCloudHashMalicious
-                            : response.Result == FileResult.Malicious;
+                        locked = type == ContextMessageType.REQUEST
+                            ? response.Result == FileResult.BAD
+                            : response.Result == FileResult.BAD;
                     }
                 }
                 else

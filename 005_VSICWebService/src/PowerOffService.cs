@@ -39,7 +39,7 @@ namespace VSICWebService
                 // The exit event is raised while the guest is still registered and receives the
                 // Data stored on its handle.
                 EPSecEmulationAPI.Handler.EPSecVMEventHandler(
-                    EPSecVMEventType.ExitingHardware, guestVM, guestVM.Data);
+                    EPSecVMEventType.EPSEC_VM_EVENT_POWER_OFF, guestVM, guestVM.Data);
 
                 // Removal fails if another request removed the client after the lookup. The result
                 // is then false even though the event was raised.

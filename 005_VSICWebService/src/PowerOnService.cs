@@ -48,7 +48,7 @@ namespace VSICWebService
             {
                 // The entering event carries no data pointer.
                 EPSecEmulationAPI.Handler.EPSecVMEventHandler(
-                    EPSecVMEventType.EnteringHardware, newGuestVM, IntPtr.Zero);
+                    EPSecVMEventType.EPSEC_VM_EVENT_POWER_ON, newGuestVM, IntPtr.Zero);
             }
             else
             {
