@@ -26,7 +26,7 @@ namespace VSICWebService
             var section = CacheConfigurationSection.Get((Configuration) null);
             var stats = section.Stats;
 
-            var section2 = new CacheConfigurationSection.CacheConfigurationElement();
+            var section2 = section.Cache;
 
             // The cast assumes the default log4net repository is a Hierarchy. Any other repository
             // type throws InvalidCastException here.

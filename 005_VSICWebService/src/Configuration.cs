@@ -146,11 +146,9 @@ namespace VSICWebService
     }
 
     /// <summary>
-    /// With CollectionDataContract, ItemName names each GuestVM element in XML output; the
-    /// DataMember attributes on the members below are ignored by the contract serializer for this
-    /// type.
+    /// The guests as GuestVM elements under GuestVMs, and their count.
     /// </summary>
-    [CollectionDataContract(Namespace = "VSICWebService", ItemName = "GuestVM")]
+    [DataContract(Namespace = "VSICWebService")]
     public class GuestVMsResponse
     {
         [DataMember]

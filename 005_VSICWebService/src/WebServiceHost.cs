@@ -122,6 +122,7 @@ namespace VSICWebService
             this.Routes.Add<CacheStatisticsRequest>(UriConstants.CacheStatsUri, "GET").
                 Add<CacheStatisticsRequest>(UriConstants.CacheStatisticsType, "GET").
                 Add<GuestsRequest>(UriConstants.GuestsUri, "GET").
+                Add<GuestsRequest>(UriConstants.GuestsCountUri, "GET").
                 Add<GuestsRequest>(UriConstants.GuestsWithoutNullClientIdsUri, "GET").
                 Add<CacheConfigurationRequest>(UriConstants.CacheConfigurationUri, "GET").
                 Add<CacheConfigurationRequest>(UriConstants.CacheConfigurationConfigTypeUri, "GET");

@@ -1,2 +1,2 @@
-// The counters are process-wide: tests run one at a time.
+// The counters are process-wide and the program listens on one port: tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
