@@ -43,12 +43,13 @@ namespace EPSecLib
         public struct EPSecString 
         {
             public UInt32 length;
-            public byte[] buffer;
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string buffer;
             public static implicit operator EPSecString(string data)
             {
                 EPSecString esStr = new EPSecString();
-                esStr.length = (UInt32)data.Length;
-                esStr.buffer = Encoding.Unicode.GetBytes(data);
+                esStr.length = (UInt32)Encoding.Unicode.GetByteCount(data);
+                esStr.buffer = data;
                 return esStr;
             }
         }
@@ -168,7 +169,7 @@ namespace EPSecLib
         [DllImport("EPSec", EntryPoint="EPSecSetFilterRulesEx")]
         public static extern EPSecStatus SetFilterRulesEx(uint subsystemMask, bool excludeExtensions, 
                                                         UInt16 numExtensions, EPSecString [] extensions,
-                                                        UInt16 numPaths, EPSecFilterPathRule [] paths, 
+                                                        UInt16 numPaths, [In, Out] EPSecFilterPathRule [] paths, 
                                                         ref UInt16 numPathsApplied,
                                                         ref uint filterRulesId,
                                                         uint timeoutMs);
@@ -176,7 +177,7 @@ namespace EPSecLib
         [DllImport("EPSec", EntryPoint="EPSecSetFilterRules")]
         public static extern EPSecStatus SetFilterRules(bool excludeExtensions, 
                                                         UInt16 numExtensions, EPSecString [] extensions,
-                                                        UInt16 numPaths, EPSecFilterPathRule [] paths, 
+                                                        UInt16 numPaths, [In, Out] EPSecFilterPathRule [] paths, 
                                                         ref UInt16 numPathsApplied,
                                                         uint timeoutMs);
 

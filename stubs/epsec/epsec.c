@@ -15,6 +15,9 @@
  *   panic                                 panic callback
  *   wait SECONDS                          pause
  * FILEPATH like C:\dir\file.exe: the part before the first backslash is the volume name.
+ * A file event line may end with fields that the file queries answer with:
+ *   owner=SID group=SID writer=PID,SID,IMAGE acl=FLAGS,DACLCRC,DACLLEN,SACLCRC,SACLLEN dos=NAME[,NAME...]
+ * File events while an ODS runs (from EPSecODSStart or EPSecODSStartWithAttrs on) are ODS events.
  */
 #include <arpa/inet.h>
 #include <pthread.h>
@@ -26,7 +29,8 @@
 
 enum {
     EPSEC_SUCCESS = 0, EPSEC_ERROR_ALREADY_SET = 1, EPSEC_ERROR_INVALID_HANDLE = 2,
-    EPSEC_ERROR_NOT_INITIALIZED = 8, EPSEC_ERROR_INVALID_PARAMETER = 12, EPSEC_ERROR_BUFFER_TOO_SMALL = 13
+    EPSEC_ERROR_UNSUCCESSFUL = 6, EPSEC_ERROR_NOT_INITIALIZED = 8, EPSEC_ERROR_INVALID_PARAMETER = 12,
+    EPSEC_ERROR_BUFFER_TOO_SMALL = 13, EPSEC_ERROR_ODS_BAD_MAX_PAUSE = 16, EPSEC_ERROR_INVALID_PATH = 19
 };
 enum { EPSEC_VM_EVENT_POWER_ON = 0, EPSEC_VM_EVENT_POWER_OFF = 1 };
 enum { EPSEC_FILE_EVENT_OPEN = 0, EPSEC_FILE_EVENT_CLOSE = 1 };
@@ -52,7 +56,21 @@ static struct {
     unsigned char context[64];
     uint32_t contextLength;
     char answer[256];
+    char owner[128], group[128], writerSid[128], writerImage[256], dos[512];
+    uint32_t writerPid, acl[5];
+    int ods;
 } cur;
+
+/* EPSecString and the structs built of it, as the C# side marshals them (packed). */
+typedef struct __attribute__((packed)) { uint32_t length; unsigned char *buffer; } epsec_string;
+typedef struct __attribute__((packed)) { epsec_string name, value; } string_attr;
+typedef struct __attribute__((packed)) { epsec_string path; int32_t recursive; int32_t status; } path_rule;
+
+static volatile int odsRunning;
+static string_attr odsAttrs[16];
+static uint16_t numOdsAttrs;
+static int oaMode;
+static uint32_t filterRulesIds;
 
 static void answer(const char *text)
 {
@@ -155,7 +173,7 @@ int EPSecFileIsODSEvent(uint64_t fileHandle, int *isODSEvent)
 {
     if (fileHandle != cur.file)
         return EPSEC_ERROR_INVALID_HANDLE;
-    *isODSEvent = 0;
+    *isODSEvent = cur.ods;
     return EPSEC_SUCCESS;
 }
 
@@ -257,6 +275,195 @@ int EPSecGuestCachePurge(void)
     return EPSEC_SUCCESS;
 }
 
+/* Copies an EPSecString's UTF-16 text (length in bytes) as ASCII. */
+static void ascii(char *out, size_t size, const epsec_string *text)
+{
+    size_t n = 0;
+    for (uint32_t i = 0; text->buffer && i + 1 < text->length && n + 1 < size; i += 2)
+        out[n++] = (char)text->buffer[i];
+    out[n] = 0;
+}
+
+static epsec_string copy_string(const epsec_string *text)
+{
+    epsec_string copy = { text->length, malloc(text->length ? text->length : 1) };
+    if (text->length)
+        memcpy(copy.buffer, text->buffer, text->length);
+    return copy;
+}
+
+int EPSecODSStart(uint64_t flags, uint32_t maxPause)
+{
+    if (!initialized)
+        return EPSEC_ERROR_NOT_INITIALIZED;
+    if (maxPause < 1 || maxPause > 60)
+        return EPSEC_ERROR_ODS_BAD_MAX_PAUSE;
+    if (odsRunning)
+        return EPSEC_ERROR_UNSUCCESSFUL;
+    odsRunning = 1;
+    printf("epsec: ODS started flags=%llu maxPause=%u\n", (unsigned long long)flags, maxPause);
+    fflush(stdout);
+    return EPSEC_SUCCESS;
+}
+
+int EPSecODSStartWithAttrs(uint64_t flags, uint32_t maxPause, uint16_t numAttrs, string_attr *attrs)
+{
+    if (numAttrs > 16)
+        return EPSEC_ERROR_INVALID_PARAMETER;
+    int status = EPSecODSStart(flags, maxPause);
+    if (status != EPSEC_SUCCESS)
+        return status;
+    for (int i = 0; i < numAttrs; i++) {
+        char name[128], value[256];
+        odsAttrs[i].name = copy_string(&attrs[i].name);
+        odsAttrs[i].value = copy_string(&attrs[i].value);
+        ascii(name, sizeof name, &attrs[i].name);
+        ascii(value, sizeof value, &attrs[i].value);
+        printf("epsec: ODS attribute %s=%s\n", name, value);
+    }
+    numOdsAttrs = numAttrs;
+    fflush(stdout);
+    return EPSEC_SUCCESS;
+}
+
+/* The EPSecStringAttr headers, then each name and value text in turn. */
+int EPSecODSQueryAttrs(uint16_t *numAttrs, unsigned char *attrs, uint32_t *bytesNeeded)
+{
+    uint32_t need = numOdsAttrs * sizeof(string_attr);
+    for (int i = 0; i < numOdsAttrs; i++)
+        need += odsAttrs[i].name.length + odsAttrs[i].value.length;
+    *numAttrs = numOdsAttrs;
+    if (!attrs || *bytesNeeded < need) {
+        *bytesNeeded = need;
+        return EPSEC_ERROR_BUFFER_TOO_SMALL;
+    }
+    unsigned char *text = attrs + numOdsAttrs * sizeof(string_attr);
+    for (int i = 0; i < numOdsAttrs; i++) {
+        string_attr header = odsAttrs[i];
+        header.name.buffer = text;
+        memcpy(text, odsAttrs[i].name.buffer, odsAttrs[i].name.length);
+        text += odsAttrs[i].name.length;
+        header.value.buffer = text;
+        memcpy(text, odsAttrs[i].value.buffer, odsAttrs[i].value.length);
+        text += odsAttrs[i].value.length;
+        memcpy(attrs + i * sizeof(string_attr), &header, sizeof header);
+    }
+    *bytesNeeded = need;
+    return EPSEC_SUCCESS;
+}
+
+/* Keeps the rules; a path rule needs a drive letter and a backslash (C:\...). */
+int EPSecSetFilterRulesEx(uint32_t subsystemMask, int excludeExtensions, uint16_t numExtensions, epsec_string *extensions,
+                          uint16_t numPaths, path_rule *paths, uint16_t *numPathsApplied, uint32_t *filterRulesId, uint32_t timeoutMs)
+{
+    char text[256];
+    if ((numExtensions && !extensions) || (numPaths && !paths))
+        return 11; /* EPSEC_ERROR_INVALID_POINTER */
+    printf("epsec: filter rules subsystems=%u %s", subsystemMask, excludeExtensions ? "exclude" : "include");
+    for (int i = 0; i < numExtensions; i++) {
+        ascii(text, sizeof text, &extensions[i]);
+        printf(" .%s", text);
+    }
+    *numPathsApplied = 0;
+    for (int i = 0; i < numPaths; i++) {
+        ascii(text, sizeof text, &paths[i].path);
+        int valid = strlen(text) >= 3 && text[1] == ':' && text[2] == '\\';
+        paths[i].status = valid ? EPSEC_SUCCESS : EPSEC_ERROR_INVALID_PATH;
+        *numPathsApplied += valid;
+        printf(" %s%s=%s", text, paths[i].recursive ? "(recursive)" : "", valid ? "applied" : "invalid");
+    }
+    if (filterRulesId)
+        *filterRulesId = ++filterRulesIds;
+    printf("\n");
+    fflush(stdout);
+    return *numPathsApplied == numPaths ? EPSEC_SUCCESS : EPSEC_ERROR_INVALID_PATH;
+}
+
+int EPSecSetFilterRules(int excludeExtensions, uint16_t numExtensions, epsec_string *extensions,
+                        uint16_t numPaths, path_rule *paths, uint16_t *numPathsApplied, uint32_t timeoutMs)
+{
+    return EPSecSetFilterRulesEx(3, excludeExtensions, numExtensions, extensions, numPaths, paths, numPathsApplied, NULL, timeoutMs);
+}
+
+int EPSecSetOAMode(int mode, int *oldMode)
+{
+    if (mode != 0 && mode != 1)
+        return EPSEC_ERROR_INVALID_PARAMETER;
+    if (oldMode)
+        *oldMode = oaMode;
+    oaMode = mode;
+    printf("epsec: OA mode %s\n", mode ? "disabled" : "enabled");
+    fflush(stdout);
+    return EPSEC_SUCCESS;
+}
+
+/* Owner (1): owner and group byte lengths (16 bits each), then both texts. ACL hash (2): flags,
+ * then the DACL and SACL hashes (crc and length each). Writer (4): pid, sid and image byte
+ * lengths (16 bits), then both texts. */
+int EPSecFileQuerySecurityInformation(uint64_t fileHandle, uint64_t secInfoType, unsigned char *info, uint32_t *size)
+{
+    unsigned char buffer[1024];
+    uint32_t need;
+    uint16_t first, second;
+    if (fileHandle != cur.file)
+        return EPSEC_ERROR_INVALID_HANDLE;
+    if (secInfoType == 1) {
+        first = put_utf16(buffer + 4, cur.owner);
+        second = put_utf16(buffer + 4 + first, cur.group);
+        need = 4 + first + second;
+    } else if (secInfoType == 4) {
+        memcpy(buffer, &cur.writerPid, 4);
+        first = put_utf16(buffer + 8, cur.writerSid);
+        second = put_utf16(buffer + 8 + first, cur.writerImage);
+        memcpy(buffer + 4, &first, 2);
+        memcpy(buffer + 6, &second, 2);
+        need = 8 + first + second;
+    } else if (secInfoType == 2) {
+        memcpy(buffer, cur.acl, sizeof cur.acl);
+        need = sizeof cur.acl;
+    } else {
+        return EPSEC_ERROR_INVALID_PARAMETER;
+    }
+    if (secInfoType == 1) {
+        memcpy(buffer, &first, 2);
+        memcpy(buffer + 2, &second, 2);
+    }
+    if (!info || *size < need) {
+        *size = need;
+        return EPSEC_ERROR_BUFFER_TOO_SMALL;
+    }
+    memcpy(info, buffer, need);
+    *size = need;
+    return EPSEC_SUCCESS;
+}
+
+/* The EPSecString headers, then the texts, of the comma-separated dos= names. */
+int EPSecFileGetDOSDeviceNames(uint64_t fileHandle, uint32_t *numNames, unsigned char *names, uint32_t *bytesNeeded)
+{
+    char list[512], *name, *rest;
+    uint32_t count = 0, need = 0;
+    if (fileHandle != cur.file)
+        return EPSEC_ERROR_INVALID_HANDLE;
+    snprintf(list, sizeof list, "%s", cur.dos);
+    for (name = strtok_r(list, ",", &rest); name; name = strtok_r(NULL, ",", &rest), count++)
+        need += STRING_HEADER + 2 * strlen(name);
+    *numNames = count;
+    if (!names || *bytesNeeded < need) {
+        *bytesNeeded = need;
+        return EPSEC_ERROR_BUFFER_TOO_SMALL;
+    }
+    unsigned char *text = names + count * STRING_HEADER;
+    snprintf(list, sizeof list, "%s", cur.dos);
+    count = 0;
+    for (name = strtok_r(list, ",", &rest); name; name = strtok_r(NULL, ",", &rest), count++) {
+        uint32_t length = put_utf16(text, name);
+        put_string_header(names + count * STRING_HEADER, length, text);
+        text += length;
+    }
+    *bytesNeeded = need;
+    return EPSEC_SUCCESS;
+}
+
 static const char *actions[] = { "?", "ALLOW", "DENY", "IGNORE" };
 
 static int guest(const char *vm)
@@ -269,8 +476,8 @@ static int guest(const char *vm)
 static int raise_event(char *line)
 {
     char *event = strtok(line, " \t\r\n");
-    char *arg[8] = { 0 };
-    for (int i = 0; i < 8 && event; i++)
+    char *arg[16] = { 0 };
+    for (int i = 0; i < 16 && event; i++)
         arg[i] = strtok(NULL, " \t\r\n");
     if (!event || event[0] == '#')
         return 0;
@@ -335,6 +542,23 @@ static int raise_event(char *line)
             }
             cur.contextLength = 21;
         }
+        for (int i = 2; i < 16 && arg[i]; i++) {
+            char *value = strchr(arg[i], '=');
+            if (!value)
+                continue;
+            *value++ = 0;
+            if (!strcmp(arg[i], "owner"))
+                snprintf(cur.owner, sizeof cur.owner, "%s", value);
+            else if (!strcmp(arg[i], "group"))
+                snprintf(cur.group, sizeof cur.group, "%s", value);
+            else if (!strcmp(arg[i], "writer"))
+                sscanf(value, "%u,%127[^,],%255s", &cur.writerPid, cur.writerSid, cur.writerImage);
+            else if (!strcmp(arg[i], "acl"))
+                sscanf(value, "%u,%u,%u,%u,%u", &cur.acl[0], &cur.acl[1], &cur.acl[2], &cur.acl[3], &cur.acl[4]);
+            else if (!strcmp(arg[i], "dos"))
+                snprintf(cur.dos, sizeof cur.dos, "%s", value);
+        }
+        cur.ods = odsRunning;
         cur.file = ++files;
         int action = handlers.file(EPSEC_FILE_EVENT_OPEN, cur.file, vms[cur.vm].data);
         printf("epsec: %s %d %s -> %s%s\n", event, cur.vm, arg[1], action >= 1 && action <= 3 ? actions[action] : "?",
