@@ -410,6 +410,8 @@ int EPSecFileQuerySecurityInformation(uint64_t fileHandle, uint64_t secInfoType,
     if (secInfoType == 1) {
         first = put_utf16(buffer + 4, cur.owner);
         second = put_utf16(buffer + 4 + first, cur.group);
+        memcpy(buffer, &first, 2);
+        memcpy(buffer + 2, &second, 2);
         need = 4 + first + second;
     } else if (secInfoType == 4) {
         memcpy(buffer, &cur.writerPid, 4);
@@ -423,10 +425,6 @@ int EPSecFileQuerySecurityInformation(uint64_t fileHandle, uint64_t secInfoType,
         need = sizeof cur.acl;
     } else {
         return EPSEC_ERROR_INVALID_PARAMETER;
-    }
-    if (secInfoType == 1) {
-        memcpy(buffer, &first, 2);
-        memcpy(buffer + 2, &second, 2);
     }
     if (!info || *size < need) {
         *size = need;
