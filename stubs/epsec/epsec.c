@@ -470,35 +470,35 @@ static int guest(const char *vm)
     return n >= 0 && n < MAX_VMS ? n : -1;
 }
 
-/* Raises one script line; returns the text to print, or NULL for a line that raises nothing. */
-static int raise_event(char *line)
+/* Raises the event of one script line and prints what the program answered. */
+static void raise_event(char *line)
 {
     char *event = strtok(line, " \t\r\n");
     char *arg[16] = { 0 };
     for (int i = 0; i < 16 && event; i++)
         arg[i] = strtok(NULL, " \t\r\n");
     if (!event || event[0] == '#')
-        return 0;
+        return;
     memset(&cur, 0, sizeof cur);
     cur.vm = guest(arg[0]);
     if (!strcmp(event, "wait")) {
         usleep((useconds_t)(atof(arg[0] ? arg[0] : "0") * 1e6));
-        return 0;
+        return;
     }
     if (!strcmp(event, "panic")) {
         printf("epsec: panic\n");
         fflush(stdout);
         handlers.panic();
-        return 0;
+        return;
     }
     if (cur.vm < 0) {
         printf("epsec: bad line: %s\n", event);
-        return 0;
+        return;
     }
     if (!strcmp(event, "on")) {
         if (hex_bytes(arg[1], vms[cur.vm].uuid, 16) || !arg[2]) {
             printf("epsec: bad line: on %s\n", arg[0]);
-            return 0;
+            return;
         }
         snprintf(vms[cur.vm].conf, sizeof vms[cur.vm].conf, "%s", arg[2]);
         handlers.vm(EPSEC_VM_EVENT_POWER_ON, vm_handle(cur.vm), vms[cur.vm].data);
@@ -516,7 +516,7 @@ static int raise_event(char *line)
         int32_t type = !strcmp(event, "request") ? 0 : !strcmp(event, "submit") ? 2 : !strcmp(event, "heartbeat") ? 4 : -1;
         if (!slash || (type < 0 && strcmp(event, "plain"))) {
             printf("epsec: bad line: %s %s\n", event, arg[0]);
-            return 0;
+            return;
         }
         snprintf(cur.volume, sizeof cur.volume, "%.*s", (int)(slash - arg[1]), arg[1]);
         snprintf(cur.name, sizeof cur.name, "%s", slash);
@@ -526,7 +526,7 @@ static int raise_event(char *line)
             uint32_t rev = arg[6] ? strtoul(arg[6], NULL, 10) : 0;
             if (hex_bytes(arg[2], c + 5, 32) || !arg[5]) {
                 printf("epsec: bad line: %s %s\n", event, arg[0]);
-                return 0;
+                return;
             }
             memcpy(c + 37, &rev, 4);
             c[41] = (unsigned char)atoi(arg[4]);
@@ -536,7 +536,7 @@ static int raise_event(char *line)
         } else if (type == 4) {
             if (hex_bytes(arg[2], c + 5, 16)) {
                 printf("epsec: bad line: %s %s\n", event, arg[0]);
-                return 0;
+                return;
             }
             cur.contextLength = 21;
         }
@@ -562,8 +562,6 @@ static int raise_event(char *line)
         printf("epsec: %s %d %s -> %s%s\n", event, cur.vm, arg[1], action >= 1 && action <= 3 ? actions[action] : "?",
                cur.answer[0] ? cur.answer : " (no context set)");
     }
-    fflush(stdout);
-    return 0;
 }
 
 static void *run_script(void *path)
@@ -575,8 +573,10 @@ static void *run_script(void *path)
         fflush(stdout);
         return NULL;
     }
-    while (fgets(line, sizeof line, script))
+    while (fgets(line, sizeof line, script)) {
         raise_event(line);
+        fflush(stdout);
+    }
     fclose(script);
     printf("epsec: event script done\n");
     fflush(stdout);
