@@ -11,6 +11,9 @@ namespace CIPluginLib
 
         private static ConcurrentDictionary<IntPtr, OpstateRequestCallback> callbacks = new ConcurrentDictionary<IntPtr, OpstateRequestCallback>();
 
+        // Held here so the delegate the native library calls is never collected.
+        private static readonly NativeOpstateRequestCallback nativeCallback = OpstateRequestCallback;
+
         public static CVEHandle Load()
         {
             return (CVEHandle)CVEPlugin.LoadPlugin();
@@ -19,7 +22,7 @@ namespace CIPluginLib
         public bool Start(OpstateRequestCallback callback)
         {
             callbacks[this] = callback;
-            return CVEError.CVE_SUCCESS == CVEPlugin.SetOpStateRequestCallback(this, OpstateRequestCallback);
+            return CVEError.CVE_SUCCESS == CVEPlugin.SetOpStateRequestCallback(this, nativeCallback);
         }
 
         public void Stop()
