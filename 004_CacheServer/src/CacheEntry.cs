@@ -243,11 +243,14 @@ namespace CacheServer
 
         public void Dispose()
         {
-            // Calling Dispose twice decrements Items twice; the clean counter is decremented only
-            // once because a disposed entry is not Clean.
-            CachePerformance.Counters.Items.Decrement();
+            // A second call finds the entry disposed and leaves the counters alone.
             lock (this)
             {
+                if (Disposed)
+                {
+                    return;
+                }
+                CachePerformance.Counters.Items.Decrement();
                 if (Clean)
                 {
                     CachePerformance.Counters.CleanItems.Decrement();

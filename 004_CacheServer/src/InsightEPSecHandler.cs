@@ -299,9 +299,17 @@ namespace CacheServer
                 guest.TimerEventsCount = -2; // no need to warn about the lack of an extension for this guest.
             }
 
-            // Exceptions from ProcessRequest, such as DefinitionParseException or
-            // CacheServerException, are not caught here.
-            object response = guestContextParser.ProcessRequest(guest, cache, library, context);
+            // A request that fails to parse, such as with a DefinitionParseException, is logged
+            // and gets no response.
+            object response = null;
+            try
+            {
+                response = guestContextParser.ProcessRequest(guest, cache, library, context);
+            }
+            catch (CacheServerException e)
+            {
+                InsightEPSecHandler.Log.ErrorFormat("Unable to process the context of file {0} - {1}", fileHandle.Name, e.Message);
+            }
             if (response != null)
             {
                 // The response is written back with its runtime type. A failure is logged, and the

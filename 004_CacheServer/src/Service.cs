@@ -92,6 +92,7 @@ namespace CacheServer
             status = epsec.RegisterHandlers(handler);
             if(status != EPSecStatus.EPSEC_SUCCESS) {
                 Log.InfoFormat("Failed to register EPSec handlers: {0}", status);
+                epsec.Shutdown();
                 return false;
             }
             Log.DebugFormat("Running: \"{0}\"", this.handler);
@@ -102,15 +103,17 @@ namespace CacheServer
             this.cveHandle = this.cve.Load();
             if (this.cveHandle == null) {
                 // EPSec handlers are already registered at this point, so processing is switched
-                // off before reporting failure.
+                // off and EPSec shut down before reporting failure.
                 this.handler.Processing = false;
                 Log.Error("Failed to load the opstate API.");
+                epsec.Shutdown();
                 return false;
             }
 
             if (!this.cveHandle.Start(new OpstateRequestCallback(this.OpstateRequestCallback))) {
                 this.handler.Processing = false;
                 Log.Error("Failed to start the opstate API.");
+                epsec.Shutdown();
                 return false;
             }
 
