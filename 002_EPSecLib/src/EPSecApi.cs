@@ -150,8 +150,21 @@ namespace EPSecLib
 
             epsecHandler = handler;
 
-            return EPSec.RegisterHandlers(new EPSecFileEventHandler(LocalFileEventHandler), new EPSecTimerEventHandler(LocalTimerEventHandler), new EPSecVMEventHandler(LocalVMEventHandler), new EPSecErrorHandler(LocalErrorHandler), new EPSecPanicHandler(LocalPanicHandler));
+            EPSecStatus status = EPSec.RegisterHandlers(fileEventHandler, timerEventHandler, vmEventHandler, errorHandler, panicHandler);
+            if (status != EPSecStatus.EPSEC_SUCCESS)
+            {
+                // Not registered with the host, so a later call may try again.
+                epsecHandler = null;
+            }
+            return status;
         }
+
+        // Held here so the delegates the host library calls are never collected.
+        private static readonly EPSecFileEventHandler fileEventHandler = LocalFileEventHandler;
+        private static readonly EPSecTimerEventHandler timerEventHandler = LocalTimerEventHandler;
+        private static readonly EPSecVMEventHandler vmEventHandler = LocalVMEventHandler;
+        private static readonly EPSecErrorHandler errorHandler = LocalErrorHandler;
+        private static readonly EPSecPanicHandler panicHandler = LocalPanicHandler;
 
 
         // This is used to catch any exceptions that may propagate up into unmanaged code.
@@ -289,7 +302,7 @@ namespace EPSecLib
             context.ptr = Marshal.AllocHGlobal((int)context.length);
             try
             {
-                Marshal.StructureToPtr(data, context.ptr, true);
+                Marshal.StructureToPtr(data, context.ptr, false);
                 return EPSec.FileEventSetContext(ref context);
             }
             finally
@@ -523,6 +536,11 @@ namespace EPSecLib
         ///   </param>
         private EPSec.EPSecString[] MakeExtensions(String[] extensions)
         {
+            // No array is passed on as none, which the host accepts with no extensions.
+            if (null == extensions)
+            {
+                return null;
+            }
             EPSec.EPSecString[] newExt = new EPSec.EPSecString[extensions.Length];
             int i = 0;
             foreach (String s in extensions)
@@ -545,6 +563,10 @@ namespace EPSecLib
         ///   </param>
         private EPSec.EPSecFilterPathRule[] MakeFilterRules(EPSecFilterPathRule[] paths)
         {
+            if (null == paths)
+            {
+                return null;
+            }
             EPSec.EPSecFilterPathRule[] pathsParam = new EPSec.EPSecFilterPathRule[paths.Length];
             int i = 0;
             foreach (EPSecFilterPathRule r in paths)
@@ -570,6 +592,10 @@ namespace EPSecLib
         ///   </param>
         private void TranscribePathsResults(EPSec.EPSecFilterPathRule[] pathsParam, EPSecFilterPathRule[] paths)
         {
+            if (null == pathsParam)
+            {
+                return;
+            }
             int i = 0;
             foreach (EPSec.EPSecFilterPathRule r in pathsParam)
             {
