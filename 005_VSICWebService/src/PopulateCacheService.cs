@@ -25,7 +25,7 @@ namespace VSICWebService
         private static List<Thread> workers = new List<Thread>();
 
         // Object used in the oject.lock(obj) call.
-        private object monitor = new object();
+        private static object monitor = new object();
 
         // Used to generate a random hash for the cache population requests.
         private static Random random = new Random();
@@ -50,19 +50,22 @@ namespace VSICWebService
             {
                 // Clearing the list drops references to any workers from an earlier start, so a
                 // later stop call only joins threads started by this call.
-                workers.Clear();
-                // Must be reset before starting threads, or workers would exit at once after a
-                // previous stop.
-                stopPopulating = false;
-
-                // Five workers run concurrently; each sleeps 2 ms per lookup, so the load is
-                // bounded by the handler's speed, not only by the sleep.
-                for(int i = 0; i < 5; i++)
+                lock (workers)
                 {
-                    Thread t = new Thread(new ParameterizedThreadStart(FillCache)) { IsBackground = true };
-                    workers.Add(t);
-                    // The request is passed through so each worker can read the guest's client id.
-                    t.Start(request);
+                    workers.Clear();
+                    // Must be reset before starting threads, or workers would exit at once after a
+                    // previous stop.
+                    stopPopulating = false;
+
+                    // Five workers run concurrently; each sleeps 2 ms per lookup, so the load is
+                    // bounded by the handler's speed, not only by the sleep.
+                    for(int i = 0; i < 5; i++)
+                    {
+                        Thread t = new Thread(new ParameterizedThreadStart(FillCache)) { IsBackground = true };
+                        workers.Add(t);
+                        // The request is passed through so each worker can read the guest's client id.
+                        t.Start(request);
+                    }
                 }
 
                 return true;
@@ -114,10 +117,9 @@ namespace VSICWebService
                 byte[] rndBytes = new byte[4];
                 string content = String.Empty;
 
-                // Random is not thread-safe and all five workers share the static instance, so
-                // draws go through this lock; the lock object is per service instance, so workers
-                // started by different instances do not exclude each other.
-                lock(this.monitor)
+                // Random is not thread-safe and all workers share the static instance, so draws go
+                // through this lock, which is static too.
+                lock(monitor)
                 {
                     random.NextBytes(rndBytes);
                     // The 4 random bytes become a uint of at most 8 hex digits, which "x32"
@@ -142,11 +144,14 @@ namespace VSICWebService
         {
             // Join waits on each still-running worker, so this returns only after all have left
             // their loops.
-            foreach (Thread t in workers)
+            lock (workers)
             {
-                if (t.IsAlive)
+                foreach (Thread t in workers)
                 {
-                    t.Join();
+                    if (t.IsAlive)
+                    {
+                        t.Join();
+                    }
                 }
             }
         }
@@ -203,6 +208,7 @@ namespace VSICWebService
             catch
             {
                 Log.Error("Pruning test stopped unexpectedly. Please use the stop call to stop the test.");
+                locked = false;
             }
             return locked;
         }
@@ -257,7 +263,7 @@ namespace VSICWebService
             // The unmanaged buffer is sized from the marshalled struct, not the managed object, so
             // the copy below fits exactly.
             ctx.ptr = Marshal.AllocHGlobal((int)ctx.length);
-            Marshal.StructureToPtr(requestBase64, ctx.ptr, true);
+            Marshal.StructureToPtr(requestBase64, ctx.ptr, false);
 
             return new EPSecFileHandle
             {

@@ -33,17 +33,13 @@ namespace VSICWebService
             }
 
             EPSecVmHandle guestVM;
-            var success = EPSecEmulationAPI.Guests.TryGetValue(clientId, out guestVM);
+            // Removing before raising the event means only the request that removed the guest
+            // raises it; the event receives the Data stored on its handle.
+            var success = EPSecEmulationAPI.Guests.TryRemove(clientId, out guestVM);
             if (success)
             {
-                // The exit event is raised while the guest is still registered and receives the
-                // Data stored on its handle.
                 EPSecEmulationAPI.Handler.EPSecVMEventHandler(
                     EPSecVMEventType.EPSEC_VM_EVENT_POWER_OFF, guestVM, guestVM.Data);
-
-                // Removal fails if another request removed the client after the lookup. The result
-                // is then false even though the event was raised.
-                success = EPSecEmulationAPI.Guests.TryRemove(clientId, out guestVM);
             }
             else
             {

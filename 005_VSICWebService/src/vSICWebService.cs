@@ -67,13 +67,13 @@ namespace VSICWebService
         {
             try
             { 
-                // A failed Init is only logged, and the next lines still log success and try to
-                // start listening.
+                // A failed Init is logged and thrown on to the caller; nothing starts listening.
                 appHost.Init();
             }
             catch ( System.Exception e)
             {
-                Log.Debug(e.Message);
+                Log.Error(e.Message);
+                throw;
             }
             Log.Debug("App Host init completed properly.");
             Log.DebugFormat("vSIC web service created at {0}, listening on {1}", DateTime.Now, UriConstants.ListeningOn);
