@@ -173,7 +173,7 @@ namespace EPSecLib
         {
             try
             {
-                return epsecHandler.EPSecFileEventHandler(eventType, (EPSecFileHandle)((CacheServerShared.NativeType<EPSecFileHandle, UInt64>)fileHandle), data);
+                return epsecHandler.EPSecFileEventHandler(eventType, (EPSecFileHandle)fileHandle, data);
             }
             catch (Exception e)
             {
@@ -199,7 +199,7 @@ namespace EPSecLib
         {
             try
             {
-                epsecHandler.EPSecVMEventHandler(eventType, (EPSecVmHandle)((CacheServerShared.NativeType<EPSecVmHandle, UInt64>)vmHandle), data);
+                epsecHandler.EPSecVMEventHandler(eventType, (EPSecVmHandle)vmHandle, data);
             }
             catch (Exception e)
             {
@@ -334,11 +334,11 @@ namespace EPSecLib
         private EPSecStatus FileQuerySecurityInformation(EPSecFileHandle fileHandle, ulong secInfoType, ref Object secInfo)
         {
             uint bufferLength = 0;
-            EPSecStatus status = EPSec.FileQuerySecurityInformation((UInt64)((CacheServerShared.NativeType<EPSecFileHandle, UInt64>)fileHandle), secInfoType, null, ref bufferLength);
+            EPSecStatus status = EPSec.FileQuerySecurityInformation(fileHandle, secInfoType, null, ref bufferLength);
             if (EPSecStatus.EPSEC_ERROR_BUFFER_TOO_SMALL == status)
             {
                 byte[] fileInfoBuffer = new byte[bufferLength];
-                status = EPSec.FileQuerySecurityInformation((UInt64)((CacheServerShared.NativeType<EPSecFileHandle, UInt64>)fileHandle), secInfoType, fileInfoBuffer, ref bufferLength);
+                status = EPSec.FileQuerySecurityInformation(fileHandle, secInfoType, fileInfoBuffer, ref bufferLength);
                 if (EPSecStatus.EPSEC_SUCCESS == status)
                 {
                     int index = 0;
@@ -346,7 +346,7 @@ namespace EPSecLib
                     switch (secInfoType)
                     {
                         // Get File Owner info
-                        case 1:
+                        case EPSec.EPSEC_SECURITY_OWNER_INFORMATION:
                             {
                                 EPSecFileOwnerInfo fileInfo = (EPSecFileOwnerInfo)secInfo;
                                 UInt16 ownerLength = BitConverter.ToUInt16(fileInfoBuffer, index);
@@ -360,7 +360,7 @@ namespace EPSecLib
                             }
 
                         // Get File Writer info
-                        case 4:
+                        case EPSec.EPSEC_SECURITY_WRITER_INFORMATION:
                             {
                                 EPSecFileWriterInfo fileInfo = (EPSecFileWriterInfo)secInfo;
                                 UInt32 processId = BitConverter.ToUInt32(fileInfoBuffer, index);
@@ -389,7 +389,7 @@ namespace EPSecLib
         public EPSecStatus FileQueryOwnerInformation(EPSecFileHandle fileHandle, ref EPSecFileOwnerInfo ownerInfo)
         {
             Object secInfo = ownerInfo;
-            EPSecStatus status = this.FileQuerySecurityInformation(fileHandle, 1, ref secInfo);
+            EPSecStatus status = this.FileQuerySecurityInformation(fileHandle, EPSec.EPSEC_SECURITY_OWNER_INFORMATION, ref secInfo);
             ownerInfo = (EPSecFileOwnerInfo)secInfo;
             return status;
         }
@@ -397,7 +397,7 @@ namespace EPSecLib
         public EPSecStatus FileQueryWriterInformation(EPSecFileHandle fileHandle, ref EPSecFileWriterInfo writerInfo)
         {
             Object secInfo = writerInfo;
-            EPSecStatus status = this.FileQuerySecurityInformation(fileHandle, 4, ref secInfo);
+            EPSecStatus status = this.FileQuerySecurityInformation(fileHandle, EPSec.EPSEC_SECURITY_WRITER_INFORMATION, ref secInfo);
             writerInfo = (EPSecFileWriterInfo)secInfo;
             return status;
         }
@@ -405,13 +405,13 @@ namespace EPSecLib
         public EPSecStatus FileQueryAclHashInformation(EPSecFileHandle fileHandle, ref EPSecFileAclHashInfo aclHashInfo)
         {
             uint bufferLength = 0;
-            EPSecStatus status = EPSec.FileQuerySecurityInformation((UInt64)((CacheServerShared.NativeType<EPSecFileHandle, UInt64>)fileHandle), 2, null, ref bufferLength);
+            EPSecStatus status = EPSec.FileQuerySecurityInformation(fileHandle, EPSec.EPSEC_SECURITY_ACLHASH_INFORMATION, null, ref bufferLength);
             if (EPSecStatus.EPSEC_ERROR_BUFFER_TOO_SMALL == status)
             {
                 IntPtr aclInfoBuffer = Marshal.AllocHGlobal((int)bufferLength);
                 try
                 {
-                    status = EPSec.FileQuerySecurityInformation((UInt64)((CacheServerShared.NativeType<EPSecFileHandle, UInt64>)fileHandle), 2, aclInfoBuffer, ref bufferLength);
+                    status = EPSec.FileQuerySecurityInformation(fileHandle, EPSec.EPSEC_SECURITY_ACLHASH_INFORMATION, aclInfoBuffer, ref bufferLength);
                     if (EPSecStatus.EPSEC_SUCCESS == status)
                     {
                         // Get ACL Hash info

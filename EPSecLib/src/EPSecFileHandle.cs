@@ -106,10 +106,10 @@ namespace EPSecLib
                     // rest. For example, a 64-byte buffer with a 16-byte header gives 48 bytes,
                     // which is 24 characters.
                     int sizeofEPSecString = Marshal.SizeOf(typeof(EPSec.EPSecString));
-                    int uuidIndex = data.Length - sizeofEPSecString;
+                    int nameLength = data.Length - sizeofEPSecString;
                     // fileName is assigned only on success and is otherwise left as the caller
                     // passed it.
-                    fileName = Encoding.Unicode.GetString(data, sizeofEPSecString, uuidIndex);
+                    fileName = Encoding.Unicode.GetString(data, sizeofEPSecString, nameLength);
                 }
             }
             return status;

@@ -23,7 +23,7 @@ namespace EPSecLib
         // cache VM ID
         private EPSecVMId vmId;
 
-        private nint data;
+        private IntPtr data;
 
         public EPSecVmHandle()
         {
@@ -38,7 +38,7 @@ namespace EPSecLib
             vmId = new EPSecVMId { uuid = new Guid(clientId), confPath = string.Empty };
         }
 
-        public nint Data
+        public IntPtr Data
         {
             get { return data; }
             set
@@ -81,7 +81,7 @@ namespace EPSecLib
                         {
                             // The buffer holds a 16-byte UUID followed by a UTF-8 config path. For
                             // example, a 40-byte buffer gives a 24-byte path.
-                            byte[] uuidBuffer = new byte[16];
+                            byte[] uuidBuffer = new byte[EPSec.UUID_BYTES_COUNT];
                             int uuidIndex = uuidBuffer.Length;
                             Array.Copy(data, uuidBuffer, uuidIndex);
                             string confPath = Encoding.UTF8.GetString(data, uuidIndex, (int)bufferSize - uuidIndex);
