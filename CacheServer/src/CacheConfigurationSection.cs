@@ -80,7 +80,7 @@ namespace CacheServer
 
 			public const string PercentMemUsageSetting = "mem.usage";
 			public const ulong  PercentMemUsageDefault = 50;
-			public const ulong  PercentMemUsageMinumum = 10;
+			public const ulong  PercentMemUsageMinimum = 10;
 			public const ulong  PercentMemUsageMaximum = 90;
 			
 			public const string MaximumCacheEntriesSetting = "entries.max";
@@ -157,7 +157,7 @@ namespace CacheServer
                 get {
 					var percent = (ulong)this[PercentMemUsageSetting];
 					// Values outside 10 to 90 percent fall back to 50.
-					if (percent < PercentMemUsageMinumum || percent > PercentMemUsageMaximum) {
+					if (percent < PercentMemUsageMinimum || percent > PercentMemUsageMaximum) {
 						percent = PercentMemUsageDefault;
 						Log.InfoFormat ("The configuration value for cache \"{0}\" is invalid. Setting to the default {1}.", PercentMemUsageSetting, percent);
 					}
@@ -239,7 +239,7 @@ namespace CacheServer
 			public const string InterfaceSetting = "interface";
 			public const string InterfaceDefault = "eth1";
 			public const string IPPrefixSetting = "ip.prefix";
-			public const string IPPrefixdefault = "169.254.";
+			public const string IPPrefixDefault = "169.254.";
 
 			[ConfigurationProperty(PortSetting, DefaultValue=PortDefault, IsRequired=false)]
 			public string Port
@@ -285,7 +285,7 @@ namespace CacheServer
 				set { this[InterfaceSetting] = value; }
 			}
 
-			[ConfigurationProperty(IPPrefixSetting, DefaultValue=IPPrefixdefault, IsRequired=false)]
+			[ConfigurationProperty(IPPrefixSetting, DefaultValue=IPPrefixDefault, IsRequired=false)]
 			public string IPPrefix
 			{
 				get { return (string)this[IPPrefixSetting]; }

@@ -42,9 +42,9 @@ namespace CacheServer
                 GuestProtocol.ContextMessage msg = (GuestProtocol.ContextMessage)System.Runtime.InteropServices.Marshal.PtrToStructure (context.ptr, typeof (GuestProtocol.ContextMessage));
                 // Only protocol version 1 is accepted. Any other version throws
                 // InvalidOperationException instead of returning null.
-                if (1 != msg.ProtocolVersion)
+                if (GuestProtocol.ProtocolVersion != msg.ProtocolVersion)
                 {
-                    throw new System.InvalidOperationException(String.Format("The protocol version does not match. received: {0} / expected: {1}", msg.ProtocolVersion, 1));
+                    throw new System.InvalidOperationException(String.Format("The protocol version does not match. received: {0} / expected: {1}", msg.ProtocolVersion, GuestProtocol.ProtocolVersion));
                 }
 
                 switch (msg.Type)
@@ -120,7 +120,7 @@ namespace CacheServer
                 {
                     TypeInfo = new GuestProtocol.ContextMessage
                         {
-                            ProtocolVersion = 1,
+                            ProtocolVersion = GuestProtocol.ProtocolVersion,
                             Type = GuestProtocol.ContextMessageType.NONE,
                         },
                     Result = GuestProtocol.FileResult.UNKOWN,

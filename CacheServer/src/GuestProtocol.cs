@@ -51,12 +51,12 @@ namespace CacheServer
             Log.Debug("Making heartbeat response.");
             HeartbeatResponse response = new HeartbeatResponse();
             response.TypeInfo = new ContextMessage();
-            response.TypeInfo.ProtocolVersion = 1;
+            response.TypeInfo.ProtocolVersion = ProtocolVersion;
             response.TypeInfo.Type = ContextMessageType.HEARTBEAT_RESPONSE;
             response.IPVersion = IPVersion.IPvNone;
             // The array is always 16 bytes to match SizeConst on the wire; an IPv4 address fills
             // only the first 4 and the rest stay zero.
-            response.IP = new byte[16];
+            response.IP = new byte[IPSize];
             if (null != PublicAddress)
             {
                 // Any family other than IPv6 is reported as IPv4; ProcessIPAddresses only stores
@@ -150,7 +150,7 @@ namespace CacheServer
         {
             public ContextMessage TypeInfo;
 
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = HashSize)]
             public byte[] Hash;
 
             //Keep this last to make framing the message easier.
@@ -169,7 +169,7 @@ namespace CacheServer
         {
             public ContextMessage TypeInfo;
 
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = ClientIDSize)]
             public byte[] SEPClientID;
         }
 
@@ -179,7 +179,7 @@ namespace CacheServer
             public ContextMessage TypeInfo;
             public IPVersion IPVersion;
 
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = IPSize)]
             public byte[] IP;
         }
 

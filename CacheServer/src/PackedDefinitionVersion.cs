@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace CacheServer
 {
     /// <summary>
-    /// Four packed bytes plus a 32-bit revision, seven bytes with Pack = 1. HashRequest embeds this
+    /// Three packed bytes plus a 32-bit revision, seven bytes with Pack = 1. HashRequest embeds this
     /// struct last, so the field order below is part of the wire layout.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]

@@ -35,7 +35,7 @@ namespace CacheServer
         private readonly ILog perfLog;
         private string loggerName;
         private List<ICachePerformanceCounter> counters = new List<ICachePerformanceCounter>();
-        private System.Timers.Timer upadateCSVTimer;
+        private System.Timers.Timer updateCSVTimer;
 
         public PerformanceLogger(string name, List<ICachePerformanceCounter> counters, IStatsConfiguration config)
         {
@@ -82,22 +82,22 @@ namespace CacheServer
                 log.AddAppender(fileAppender);
 
                 // Setup the csv file updation timer
-                upadateCSVTimer = new System.Timers.Timer();
+                updateCSVTimer = new System.Timers.Timer();
                 //only start timer if perf stats are enabled
                 if (config.Enabled)
                 {
-                    upadateCSVTimer.Elapsed += new ElapsedEventHandler(OnUpdateCSVTimer);
+                    updateCSVTimer.Elapsed += new ElapsedEventHandler(OnUpdateCSVTimer);
                     // Interval is in seconds but the timer takes milliseconds, so 15 becomes
                     // 15000.
-                    upadateCSVTimer.Interval = config.Interval * 1000;
-                    upadateCSVTimer.Start();
+                    updateCSVTimer.Interval = config.Interval * 1000;
+                    updateCSVTimer.Start();
                 }
             }
         }
 
         ~PerformanceLogger()
         {
-            upadateCSVTimer.Stop();
+            updateCSVTimer.Stop();
         }
 
         private void OnUpdateCSVTimer(object source, ElapsedEventArgs e)
