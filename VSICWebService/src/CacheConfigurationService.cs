@@ -1,4 +1,3 @@
-using System.Configuration;
 using System.Reflection;
 using CacheServer;
 using log4net;
@@ -23,10 +22,10 @@ namespace VSICWebService
         {
             // The section, stats and root logger are read before URI matching, so every branch
             // pays for these lookups, including the not-found one.
-            var section = CacheConfigurationSection.Get((Configuration) null);
+            var section = CacheConfigurationSection.Get();
             var stats = section.Stats;
 
-            var section2 = section.Cache;
+            var cacheConfig = section.Cache;
 
             // The cast assumes the default log4net repository is a Hierarchy. Any other repository
             // type throws InvalidCastException here.
@@ -48,7 +47,7 @@ namespace VSICWebService
                         CleanupTimerInterval =
                             VSICWebService.CacheServer.Configuration.CacheCleanupTimerInterval.ToString(),
                         LoggingLevel = logger.Level.DisplayName,
-                        MaximumMemoryUsagePercent = section2.PercentMemoryUsage.ToString(),
+                        MaximumMemoryUsagePercent = cacheConfig.PercentMemoryUsage.ToString(),
                         PerfFilePath = stats.File,
                         PerfFileSize = stats.MaxSize,
                         PerfFileUpdateInterval = stats.Interval.ToString()
@@ -127,10 +126,10 @@ namespace VSICWebService
             if (VSICWebService.AreURIsEqual(RequestContext.AbsoluteUri, UriConstants.MaximumMemoryUsagePercentUrl))
             {
                 Log.DebugFormat("Maximum memory usage: {0}",
-                    section2.PercentMemoryUsage.ToString());
+                    cacheConfig.PercentMemoryUsage.ToString());
                 return new HttpResult(new CacheStatisticsResponse{
                     Result=
-                    section2.PercentMemoryUsage}, "application/xml");
+                    cacheConfig.PercentMemoryUsage}, "application/xml");
             }
             // Unmatched URIs get an empty 404.
             return new HttpResult

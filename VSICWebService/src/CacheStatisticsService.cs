@@ -74,7 +74,7 @@ namespace VSICWebService
             // Return memory used (in %) by the caching component
             if (VSICWebService.AreURIsEqual(RequestContext.AbsoluteUri, UriConstants.PercentMemoryUsageUrl))
             {
-                Log.DebugFormat("Memory used in % : {0}", (double)memoryUsage);
+                Log.DebugFormat("Memory used in % : {0}", memoryUsage);
                 return new HttpResult(new CacheStatisticsResponse{Result=memoryUsage}, "application/xml");
             }
 

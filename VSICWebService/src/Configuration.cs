@@ -164,12 +164,12 @@ namespace VSICWebService
         /// Evaluated once, when the class is first touched, so every URL below uses the address
         /// found at that moment; a later address change needs a process restart.
         /// </summary>
-        public static readonly string MachineIPAdddress = WebServiceHost.GetMachineAddress().ToString();
+        public static readonly string MachineIPAddress = WebServiceHost.GetMachineAddress().ToString();
         /// <summary>
         /// Port 48666 is fixed here; the host in VSICWebService starts on this value plus a
         /// trailing slash, so changing it moves the listener and every Url field together.
         /// </summary>
-        public static readonly string ListeningOn = "http://" + MachineIPAdddress + ":48666";
+        public static readonly string ListeningOn = "http://" + MachineIPAddress + ":48666";
         public static readonly string WebServiceName = "/vSICWebService";
         public static readonly string CacheStatistics = "/CacheStatistics";
         public static readonly string CacheStats = "/CacheStats";

@@ -167,23 +167,22 @@ namespace VSICWebService
         /// <returns>True if the hash was judged malicious, false otherwise or if the VM is not powered on.</returns>
         private bool HandleHashRequest(string clientid, string revision, string hash, ContextMessageType type)
         {
-            // Only a ReputationRequest is sent as a malicious-hash query; every other type,
-            // including the scan notification used by the workers, goes through the
-            // rename-or-close event.
+            // Only a REQUEST is sent as a file open event; every other type, including the SUBMIT
+            // used by the workers, goes as a file close event.
             EPSecFileEventType vsEventType = (type == ContextMessageType.REQUEST) ? EPSecFileEventType.EPSEC_FILE_EVENT_OPEN : EPSecFileEventType.EPSEC_FILE_EVENT_CLOSE;
 
             // make sure the guest VM handle is available
             EPSecVmHandle hostHandle;
             // A client id missing from Guests counts as not powered on, and the call returns false
             // without building a request.
-            bool locked = EPSecEmulationAPI.Guests.TryGetValue(clientid, out hostHandle);
+            bool poweredOn = EPSecEmulationAPI.Guests.TryGetValue(clientid, out hostHandle);
 
             try
             {
-                Log.DebugFormat("status is {0}:", locked);
+                Log.DebugFormat("status is {0}:", poweredOn);
 
                 // client is powered on
-                if (locked)
+                if (poweredOn)
                 {
                     using (EPSecFileHandle reqHandle = BuildRequestContext(revision, hash, type))
                     {
@@ -193,11 +192,8 @@ namespace VSICWebService
 
                         Log.Debug(response.Result);
 
-                        // The same flag is reused as the result; which FileResult counts as
-                        // malicious depends on the request type.
-                        locked = type == ContextMessageType.REQUEST
-                            ? response.Result == FileResult.BAD
-                            : response.Result == FileResult.BAD;
+                        // The same flag is reused as the result: true when the file was judged BAD.
+                        poweredOn = response.Result == FileResult.BAD;
                     }
                 }
                 else
@@ -208,9 +204,9 @@ namespace VSICWebService
             catch
             {
                 Log.Error("Pruning test stopped unexpectedly. Please use the stop call to stop the test.");
-                locked = false;
+                poweredOn = false;
             }
-            return locked;
+            return poweredOn;
         }
 
         /// <summary>
@@ -242,11 +238,11 @@ namespace VSICWebService
 
             Hash hashObj = new Hash(hash);
 
-            var requestBase64 = new HashRequest
+            var hashRequest = new HashRequest
             {
                 TypeInfo =
                 {
-                    ProtocolVersion = 1,
+                    ProtocolVersion = GuestProtocol.ProtocolVersion,
                     Type = type
                 },
                 Hash = hashObj.Bytes,
@@ -258,12 +254,12 @@ namespace VSICWebService
 
             var ctx = new EPSecFileEventContext
             {
-                length = (uint)Marshal.SizeOf(requestBase64)
+                length = (uint)Marshal.SizeOf(hashRequest)
             };
             // The unmanaged buffer is sized from the marshalled struct, not the managed object, so
             // the copy below fits exactly.
             ctx.ptr = Marshal.AllocHGlobal((int)ctx.length);
-            Marshal.StructureToPtr(requestBase64, ctx.ptr, false);
+            Marshal.StructureToPtr(hashRequest, ctx.ptr, false);
 
             return new EPSecFileHandle
             {

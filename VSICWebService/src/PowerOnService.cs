@@ -41,7 +41,7 @@ namespace VSICWebService
             Log.DebugFormat("number of guests: {0}", EPSecEmulationAPI.Guests.Count);
 
             // Registering before raising the event means a duplicate power-on is rejected without
-            // a second EnteringHardware event.
+            // a second power-on event.
             var success = EPSecEmulationAPI.Guests.TryAdd(clientId, newGuestVM);
 
             if (success)

@@ -135,7 +135,7 @@ namespace VSICTests
         {
             using (var run = new ProgramRun("", On(1, Guest1) + On(2, Guest2) + "heartbeat 1 C:\\x\\y.txt " + ClientId + "\n"))
             {
-                var address = global::VSICWebService.UriConstants.MachineIPAdddress;
+                var address = global::VSICWebService.UriConstants.MachineIPAddress;
                 run.WaitFor("epsec: heartbeat 1 C:.x.y.txt -> ALLOW HEARTBEAT_RESPONSE IPv4 " + address.Replace(".", "\\.") + "$");
                 var listed = ProgramRun.Get("GuestsWithoutNullClientIds").body;
                 Assert.Contains("<Count>1</Count>", listed);
